@@ -5,6 +5,54 @@ using System.Threading;
 namespace BelneLia.Common.Library
 {
     /// <summary>
+    /// Delegate called for each item; the context is the calling thread's own and starts as null.
+    /// </summary>
+    /// <typeparam name="Item">Objects in the enumeration passed into the function.</typeparam>
+    /// <param name="context">Thread's context, created by the action when null and disposed when the thread ends.</param>
+    /// <param name="item">Item to process.</param>
+    public delegate void ParallelAction<Item>(ref object context, Item item);
+
+    /// <summary>
+    /// Settings shared by every parallel run.
+    /// </summary>
+    public static class Parallel
+    {
+        private static int _defaultThreads = 0;
+
+        /// <summary>
+        /// Number of threads for the runs that follow: 0 for the processor count, negative for the
+        /// processor count plus this number; 1 or fewer runs the items on the calling thread.
+        /// </summary>
+        public static int DefaultThreads
+        {
+            get { return _defaultThreads; }
+            set { _defaultThreads = value; }
+        }
+    }
+
+    /// <summary>
+    /// Exception thrown once a parallel run has ended, holding the exceptions of the items that failed.
+    /// </summary>
+    public class ParallelException : Exception
+    {
+        private List<Exception> _exceptions;
+
+        public ParallelException(List<Exception> exceptions)
+            : base(exceptions.Count + " item(s) failed in the parallel run.")
+        {
+            _exceptions = exceptions;
+        }
+
+        /// <summary>
+        /// Exceptions thrown by the items that failed.
+        /// </summary>
+        public List<Exception> Exceptions
+        {
+            get { return _exceptions; }
+        }
+    }
+
+    /// <summary>
     /// Class that will convert iterated for loops into running operations on multi-threads.
     /// </summary>
     /// <typeparam name="Item">Objects in the enumeration passed into the function.</typeparam>
