@@ -173,7 +173,7 @@ namespace BelneLia.Common.Library
                 object context = null;
                 try
                 {
-                    while ((nextItem = GetNextItem()) != null)
+                    while (GetNextItem(out nextItem))
                     {
                         _action(ref context, nextItem);
                     }
@@ -222,7 +222,7 @@ namespace BelneLia.Common.Library
             object context = null;
             try
             {
-                while ((nextItem = GetNextItem()) != null)
+                while (GetNextItem(out nextItem))
                 {
                     try
                     {
@@ -260,7 +260,7 @@ namespace BelneLia.Common.Library
             }
         }
 
-        private Item GetNextItem()
+        private bool GetNextItem(out Item nextItem)
         {
             // All worker threads share one enumerator, so MoveNext and Current are read under the
             // same lock. This way no two threads get the same item.
@@ -268,11 +268,13 @@ namespace BelneLia.Common.Library
             {
                 if (_items.MoveNext())
                 {
-                    return _items.Current;
+                    nextItem = _items.Current;
+                    return true;
                 }
                 else
                 {
-                    return default(Item);
+                    nextItem = default(Item);
+                    return false;
                 }
             }
         }

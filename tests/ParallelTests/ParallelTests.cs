@@ -13,7 +13,8 @@ namespace BelneLia.Common.Library.Tests
     public class ParallelTests
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-        private static readonly string[] Words = { "a", "b", "c", "d", "e", "f", "g", "h" };
+        // A null item runs like any other; it does not end the run.
+        private static readonly string[] Words = { null, "a", "b", "c", "d", "e", "f", "g", "h" };
 
         /// <summary>
         /// Context that records the thread that created it and the thread that disposed it.
