@@ -188,8 +188,6 @@ namespace BelneLia.Common.Library
                         {
                             temp.Dispose();
                         }
-                        temp = null;
-                        context = null;
                     }
                 }
                 return;
@@ -254,8 +252,6 @@ namespace BelneLia.Common.Library
                     {
                         temp.Dispose();
                     }
-                    temp = null;
-                    context = null;
                 }
             }
         }
