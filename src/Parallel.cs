@@ -183,10 +183,10 @@ namespace BelneLia.Common.Library
                     // Free the context we used
                     if (context != null)
                     {
-                        IDisposable temp = context as IDisposable;
-                        if (temp != null)
+                        IDisposable disposable = context as IDisposable;
+                        if (disposable != null)
                         {
-                            temp.Dispose();
+                            disposable.Dispose();
                         }
                     }
                 }
@@ -247,10 +247,10 @@ namespace BelneLia.Common.Library
                 // Free the context we used
                 if (context != null)
                 {
-                    IDisposable temp = context as IDisposable;
-                    if (temp != null)
+                    IDisposable disposable = context as IDisposable;
+                    if (disposable != null)
                     {
-                        temp.Dispose();
+                        disposable.Dispose();
                     }
                 }
             }
